@@ -12,7 +12,7 @@ public sealed class ShutdownTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("shutdown-test").FullName;
     readonly List<Process> standIns = new();
 
-    // Under Mono, a '\\' is a plain character of a file name: these exit files lie in dir itself.
+    // Under Mono, a '\' is a plain character of a file name: these exit files lie in dir itself.
     string Data => dir + "/data";
     string UiExitFile => Data + "\\Ixledor\\Ixledor.exit";
     string Install => dir + "/install";
@@ -44,6 +44,15 @@ public sealed class ShutdownTests : IDisposable
         return p;
     }
 
+    // The UI and the three services, each watching the exit file that Shutdown uses for it.
+    Process[] StartAll(string install) => new[]
+    {
+        Start("Ixledor", UiExitFile),
+        Start("IxledorService", install + "\\IxledorService.exit"),
+        Start("Ixledord", install + "\\Connectifyd.exit"),
+        Start("DualServer", install + "\\Connectifyd.exit"),
+    };
+
     void Shutdown(params string[] args)
     {
         var psi = new ProcessStartInfo("mono") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Shutdown.exe") } };
@@ -62,14 +71,11 @@ public sealed class ShutdownTests : IDisposable
     public void StopsTheUiAndTheServicesByTheirExitFiles()
     {
         Registry(Install);
-        var ui = Start("Ixledor", UiExitFile);
-        var service = Start("IxledorService", Install + "\\IxledorService.exit");
-        var daemon = Start("Ixledord", Install + "\\Connectifyd.exit");
-        var dual = Start("DualServer", Install + "\\Connectifyd.exit");
+        var programs = StartAll(Install);
 
         Shutdown();
 
-        foreach (var p in new[] { ui, service, daemon, dual }) ExitedByFile(p);
+        foreach (var p in programs) ExitedByFile(p);
         // No exit file is left, and each stand-in has removed its own folder.
         Assert.Equal(new[] { "data", "reg" }, Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Order());
     }
@@ -78,16 +84,12 @@ public sealed class ShutdownTests : IDisposable
     public void NoUiStopsOnlyTheServicesAndAnEmptyRegistryValueFallsBackToProgramFiles()
     {
         Registry("");
-        var install = dir + "/pf\\Ixledor";
-        var ui = Start("Ixledor", UiExitFile);
-        var service = Start("IxledorService", install + "\\IxledorService.exit");
-        var daemon = Start("Ixledord", install + "\\Connectifyd.exit");
-        var dual = Start("DualServer", install + "\\Connectifyd.exit");
+        var programs = StartAll(dir + "/pf\\Ixledor");
 
         Shutdown("-noui");
 
-        foreach (var p in new[] { service, daemon, dual }) ExitedByFile(p);
-        Assert.False(ui.HasExited);
+        foreach (var p in programs.Skip(1)) ExitedByFile(p);
+        Assert.False(programs[0].HasExited);
     }
 
     [Fact]
