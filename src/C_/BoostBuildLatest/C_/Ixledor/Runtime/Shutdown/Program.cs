@@ -48,8 +48,7 @@ namespace DalreTra
                 if (processIsRunning(processName))
                 {
                    
-                    Process[] ProcessesByName = Process.GetProcessesByName(processName);
-                    foreach (Process process in ProcessesByName)
+                    foreach (Process process in Process.GetProcessesByName(processName))
                     {
                         Console.WriteLine("killing " + processName + " (" + Convert.ToString(process.Id) + ")");
                         process.Kill();
