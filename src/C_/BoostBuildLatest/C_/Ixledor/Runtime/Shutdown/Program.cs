@@ -137,10 +137,10 @@ namespace DalreTra
         {
             try
             {
-                 Process[] p   = Process.GetProcessesByName(processName);
+                 Process[] processes   = Process.GetProcessesByName(processName);
 
-                Console.WriteLine("(" + processName + " - " + Convert.ToString(p.Length) + ")");
-                if (p.Length > 0)
+                Console.WriteLine("(" + processName + " - " + Convert.ToString(processes.Length) + ")");
+                if (processes.Length > 0)
                 {
 
                     return true;
